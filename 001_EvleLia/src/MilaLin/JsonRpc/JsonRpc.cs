@@ -84,11 +84,7 @@ namespace MilaLin.JsonRpc {
         public string message { get; set; }
         [JsonProperty]
         public object data { get; set; }
-        /// <summary>
-        /// Only the lowercase message is set; Exception.Message keeps the base class's default
-        /// text.
-        /// </summary>
-        public JsonRpcException(int code, string message, object data) {
+        public JsonRpcException(int code, string message, object data) : base(message) {
             this.code = code;
             this.message = message;
             this.data = data;

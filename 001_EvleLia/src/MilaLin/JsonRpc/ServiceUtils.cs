@@ -167,7 +167,9 @@ namespace MilaLin.JsonRpc
         [JsonRpcMethod]
         public int GetMemoryLoad()
         {
-            return 0;
+            var info = new Microsoft.VisualBasic.Devices.ComputerInfo();
+
+            return 100 - (int)(100 * info.AvailablePhysicalMemory / info.TotalPhysicalMemory);
         } 
     
         [JsonRpcMethod]
@@ -179,7 +181,7 @@ namespace MilaLin.JsonRpc
                 // the running one.
                 if (m_updater == null || m_updater.HasExited)
                 {
-                    m_updater = Process.Start(new ProcessStartInfo
+                    m_updater = System.Diagnostics.Process.Start(new ProcessStartInfo
                         {
                             UseShellExecute = false,
                             CreateNoWindow = true,
@@ -209,7 +211,7 @@ namespace MilaLin.JsonRpc
             {
                 // Forced immediate restart; a failure to start it is logged, not returned to the
                 // caller.
-                Process.Start(@"shutdown.exe", @"/r /f /t 0");
+                System.Diagnostics.Process.Start(@"shutdown.exe", @"/r /f /t 0");
             }
             catch (Exception e)
             {
