@@ -4,6 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
 
+gcc -shared -fPIC -O2 -o stubs/serial/libmodemlines.so stubs/serial/libmodemlines.c -ldl
 dotnet build 002_Updater/Updater.csproj -nologo -v q
 dotnet build 001_EvleLia/tests/MilaLin.Tests.csproj -nologo -v q
 
