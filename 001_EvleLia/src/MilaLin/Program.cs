@@ -22,11 +22,15 @@ namespace MilaLin
         static readonly object m_balanceLock = new object();
         static double m_balance = 0;
         static Stream m_stdout;
+        static Form m_window2;
+        static Label m_window2Text;
+        static System.Windows.Forms.Timer m_window2Timer;
 
         [STAThread]
         static void Main(string[] args)
         {
             StartServices();
+            CreateWindow2();
             m_stdout = Console.OpenStandardOutput();
 
             var reader = new Thread(ReadStdin) { IsBackground = true };
@@ -100,6 +104,55 @@ namespace MilaLin
         public static void SendToStdout(JsonRequest request)
         {
             WriteMessage(JsonConvert.SerializeObject(request));
+        }
+
+        //*************************************************
+        // Окно состояния создается в главном потоке и меняется из любого через BeginInvoke
+        static void CreateWindow2()
+        {
+            m_window2 = new Form
+            {
+                Width = 480,
+                Height = 200,
+                StartPosition = FormStartPosition.CenterScreen,
+                TopMost = true,
+                ShowInTaskbar = false
+            };
+            m_window2Text = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };
+            m_window2Text.Font = new System.Drawing.Font(m_window2Text.Font.FontFamily, 14);
+            m_window2.Controls.Add(m_window2Text);
+            m_window2.FormClosing += (sender, e) => { e.Cancel = true; m_window2.Hide(); };
+            m_window2Timer = new System.Windows.Forms.Timer();
+            m_window2Timer.Tick += (sender, e) => CloseWindow2();
+            IntPtr handle = m_window2.Handle;
+        }
+
+        public static void ShowWindow2(string caption, string text, int seconds, bool closable)
+        {
+            m_window2.BeginInvoke((MethodInvoker)delegate
+            {
+                m_window2.Text = caption;
+                m_window2Text.Text = text;
+                m_window2.ControlBox = closable;
+                m_window2Timer.Stop();
+                m_window2Timer.Interval = seconds * 1000;
+                m_window2Timer.Start();
+                m_window2.Show();
+            });
+        }
+
+        public static void ChangeMessage2(string text)
+        {
+            m_window2.BeginInvoke((MethodInvoker)delegate { m_window2Text.Text = text; });
+        }
+
+        public static void CloseWindow2()
+        {
+            m_window2.BeginInvoke((MethodInvoker)delegate
+            {
+                m_window2Timer.Stop();
+                m_window2.Hide();
+            });
         }
 
         public static double GetBalance()

@@ -44,7 +44,7 @@ namespace MilaLin.JsonRpc
             }
         }
 
-        private const string baseUrl = "https://api.payments.example/api/payment/v1/";
+        private static readonly string baseUrl = Environment.GetEnvironmentVariable("MILALIN_PAYMENTS_URL") ?? "https://api.payments.example/api/payment/v1/";
 
         private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private static LocalPosForm m_posForm = new LocalPosForm();
