@@ -24,7 +24,11 @@ namespace Updater {
                 }
             }
 
-            var url = "https://api.cytera.example/MilaLin/";
+            // Адрес сервера обновлений можно задать переменной окружения
+            var url = Environment.GetEnvironmentVariable("MILALIN_UPDATE_URL");
+            if (String.IsNullOrEmpty(url)) {
+                url = "https://api.cytera.example/MilaLin/";
+            }
 
             Architecture arch = RuntimeInformation.OSArchitecture;
             if (arch is Architecture.X64) {
