@@ -31,6 +31,7 @@ namespace MilaLin
 
             var reader = new Thread(ReadStdin) { IsBackground = true };
             reader.Start();
+            new Thread(CloseOnUpdaterSignal) { IsBackground = true }.Start();
             // Главный поток держит цикл сообщений Windows Forms для окон программы
             Application.Run();
         }
@@ -82,6 +83,37 @@ namespace MilaLin
                 offset += read;
             }
             return true;
+        }
+
+        //*************************************************
+        // Updater держит именованный мьютекс две секунды как сигнал закрыться,
+        // чтобы файлы программы можно было заменить
+        internal static void WaitUpdaterSignal()
+        {
+            for (;;)
+            {
+                try
+                {
+                    if (Mutex.TryOpenExisting("Global\\CyteraPrinterMutex", out Mutex mutex))
+                    {
+                        mutex.Close();
+                        return;
+                    }
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    return; // мьютекс есть, но создан под другим пользователем
+                }
+                Thread.Sleep(500);
+            }
+        }
+
+        static void CloseOnUpdaterSignal()
+        {
+            WaitUpdaterSignal();
+            logger.Info("Сигнал Updater: программа закрывается для обновления");
+            LogManager.Shutdown();
+            Environment.Exit(0);
         }
 
         //*************************************************
