@@ -46,26 +46,30 @@ namespace EvleLia.Printers
         }
         protected override void Command_Retracting() { }
         /// <summary>
-        /// Queries three status bytes one at a time, waiting 20 ms for each reply. If a send fails,
-        /// its byte stays 0 and reads as "no fault".
+        /// Queries three status bytes one at a time, waiting 20 ms for each reply. If any byte does
+        /// not arrive, the state stays PRINTER_STATE_UNDEFINED.
         /// </summary>
         protected override void Command_GetState(out EnumPrinterState lpnState) {
             byte[] chState = new byte[3];
+            int nReceived = 0;
             lpnState = EnumPrinterState.PRINTER_STATE_UNDEFINED;
             byte[] st1 = new byte[3] { 0x10, 0x04, 0x02 };
             if (m_pPort.Send(st1)) {
                 System.Threading.Thread.Sleep(20);
-                m_pPort.Receive(chState, 0, 1);
+                if (m_pPort.Receive(chState, 0, 1)) nReceived++;
              }
             st1[2] = 0x03;
             if (m_pPort.Send(st1)) {
                 System.Threading.Thread.Sleep(20);
-                m_pPort.Receive(chState, 1, 1);
+                if (m_pPort.Receive(chState, 1, 1)) nReceived++;
             }
             st1[2] = 0x04;
             if (m_pPort.Send(st1)) {
                 System.Threading.Thread.Sleep(20);
-                m_pPort.Receive(chState, 2, 1);
+                if (m_pPort.Receive(chState, 2, 1)) nReceived++;
+            }
+            if (nReceived < 3) {
+                return;
             }
             // The order of checks sets priority: cutter, power and head faults come first, then
             // cover open, then paper out, so only the first fault found is reported.

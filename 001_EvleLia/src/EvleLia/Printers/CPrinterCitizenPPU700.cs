@@ -39,26 +39,30 @@ namespace EvleLia.Printers
         }
         protected override void Command_Retracting() { }
         /// <summary>
-        /// Reads three status bytes with 20 ms waits. A byte whose send failed stays 0 and counts
-        /// as healthy.
+        /// Reads three status bytes with 20 ms waits. If any byte does not arrive, the state stays
+        /// PRINTER_STATE_UNDEFINED.
         /// </summary>
         protected override void Command_GetState(out EnumPrinterState lpnState) {
             byte[] chState = new byte[3];
+            int nReceived = 0;
             lpnState = EnumPrinterState.PRINTER_STATE_UNDEFINED;
             byte[] st1 = new byte[3] { 0x10, 0x04, 0x02 };
             if (m_pPort.Send(st1)) {
                 System.Threading.Thread.Sleep(20);
-                m_pPort.Receive(chState, 0, 1);
+                if (m_pPort.Receive(chState, 0, 1)) nReceived++;
             }
             st1[2] = 0x03;
             if (m_pPort.Send(st1)) {
                 System.Threading.Thread.Sleep(20);
-                m_pPort.Receive(chState, 1, 1);
+                if (m_pPort.Receive(chState, 1, 1)) nReceived++;
             }
             st1[2] = 0x04;
             if (m_pPort.Send(st1)) {
                 System.Threading.Thread.Sleep(20);
-                m_pPort.Receive(chState, 2, 1);
+                if (m_pPort.Receive(chState, 2, 1)) nReceived++;
+            }
+            if (nReceived < 3) {
+                return;
             }
             // Only cutter, head temperature and paper are checked, so power and cover faults from
             // these bytes never show up here; cutter has priority.

@@ -58,7 +58,7 @@ namespace MilaLin.JsonRpc
                 // A finished process is replaced by a new one; a running one is left alone.
                 if (m_updater == null || m_updater.HasExited)
                 {
-                    m_updater = Process.Start(new ProcessStartInfo()
+                    m_updater = System.Diagnostics.Process.Start(new ProcessStartInfo()
                     {
                         UseShellExecute = false,
                         CreateNoWindow = true,
