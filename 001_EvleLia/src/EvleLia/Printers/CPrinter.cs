@@ -40,7 +40,7 @@ namespace EvleLia.Printers
                 case "Citizen PPU700":
                     return new CPrinterCitizenPPU700(sPortName, portSpeed);
                 default:
-                    throw new NotSupportedException("Системные принтеры - в следующей задаче");
+                    return new CPrinterSystem(sSystemPrinterName);
             }
         }
 
@@ -234,8 +234,10 @@ namespace EvleLia.Printers
                 if (y + height > rect.Bottom) {
                     break;
                 }
-                g.DrawString(name, font, Brushes.Black, new RectangleF(rect.Left, y, nameWidth, height));
-                g.DrawString(value, font, Brushes.Black, new RectangleF(rect.Left + nameWidth, y, valueWidth, height));
+                // Высота - до низа прямоугольника: строка ровно в измеренную высоту на странице
+                // принтера может не уместиться и не выводится
+                g.DrawString(name, font, Brushes.Black, new RectangleF(rect.Left, y, nameWidth, rect.Bottom - y));
+                g.DrawString(value, font, Brushes.Black, new RectangleF(rect.Left + nameWidth, y, valueWidth, rect.Bottom - y));
                 y += height;
                 g.DrawLine(Pens.Black, rect.Left, y, rect.Right, y);
                 y += font.GetHeight(g) / 4;
