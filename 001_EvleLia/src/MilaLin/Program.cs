@@ -41,6 +41,7 @@ namespace MilaLin
         internal static void StartServices()
         {
             new ServiceMain();
+            new ServicePrinter();
         }
 
         //*************************************************
