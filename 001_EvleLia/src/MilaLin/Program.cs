@@ -40,6 +40,7 @@ namespace MilaLin
         internal static void StartServices()
         {
             new ServiceMain();
+            new ServicePos();
         }
 
         //*************************************************

@@ -119,8 +119,10 @@ namespace EvleLia.POS
             {
                 msg = string.Empty;
                 SetReadTimeout(CommandTimeout);
-                int readed;
-                while ((readed = socket.Receive(m_buf)) > 0)
+                // A message already whole in m_sb from the previous call is returned before
+                // anything more is received.
+                int readed = 0;
+                do
                 {
                     m_sb.Append(m_encoding.GetString(m_buf, 0, readed));
                     if (m_sb.Length >= HEADER_LENGTH)
@@ -139,7 +141,7 @@ namespace EvleLia.POS
                             return true;
                         }
                     }
-                }
+                } while ((readed = socket.Receive(m_buf)) > 0);
 
                 // Receive returned 0, meaning the peer closed the connection before a full message
                 // arrived; a receive timeout instead throws and is caught by the caller.
