@@ -7,6 +7,10 @@ root=$(pwd)
 gcc -shared -fPIC -O2 -o stubs/serial/libmodemlines.so stubs/serial/libmodemlines.c -ldl
 dotnet build 002_Updater/Updater.csproj -nologo -v q
 dotnet build 001_EvleLia/tests/MilaLin.Tests.csproj -nologo -v q
+# Заглушка библиотеки emvgatessl (терминал gcs) - в папку программы и в папку тестов, где она запускается
+for out in 001_EvleLia/bin/Debug/net48 001_EvleLia/tests/bin/Debug/net48; do
+    gcc -shared -fPIC -O2 -o $out/libemvgatessl.so stubs/pos/emvgatessl.c -lpthread
+done
 
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472)/xunit.console.exe
 cd 001_EvleLia/tests/bin/Debug/net48

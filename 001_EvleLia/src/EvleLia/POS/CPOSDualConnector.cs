@@ -1001,6 +1001,8 @@ namespace EvleLia.POS
                 case COMMAND_REVERSALLAST:
                     FillAuthResult(packet, baseResult);
                     return false;
+                // The answer to a connection test ends the exchange, as the incass one does.
+                case COMMAND_TESTCONNECTION:
                 case COMMAND_INCASS:
                     FillPrintResult(packet, baseResult);
                     return false;
