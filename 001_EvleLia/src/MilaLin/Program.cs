@@ -42,6 +42,7 @@ namespace MilaLin
         {
             new ServiceMain();
             new ServicePrinter();
+            new ServicePos();
         }
 
         //*************************************************
