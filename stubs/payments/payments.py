@@ -62,7 +62,9 @@ def main():
         def log_message(self, format, *args):
             pass
 
-    ThreadingHTTPServer(("127.0.0.1", args.port), Handler).serve_forever()
+    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
+    print("ready", flush=True)
+    server.serve_forever()
 
 
 if __name__ == "__main__":

@@ -47,6 +47,7 @@ namespace MilaLin
             new ServiceMain();
             new ServicePrinter();
             new ServicePos();
+            new ServicePos1C();
         }
 
         //*************************************************
