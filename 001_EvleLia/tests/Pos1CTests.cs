@@ -81,6 +81,8 @@ namespace MilaLin.Tests
                 Assert.Contains("extposincass", Lines("payments.jsonl").Last());
 
                 string report = (string)program.Call("Pos1CGetReportFull", new JArray(Settings()))["result"]["receipt"][0];
+                for (int i = 0; i < 50 && printer.Receipts().Length == 0; i++)
+                    Thread.Sleep(100);
                 Assert.Contains("ПОЛНЫЙ ОТЧЕТ", printer.Receipts().Last());
                 Assert.Contains("ПОЛНЫЙ ОТЧЕТ", report);
             }
