@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using EvleLia.BillValidators;
 using MilaLin.JsonRpc;
 using Newtonsoft.Json;
 using NLog;
@@ -22,6 +23,8 @@ namespace MilaLin
         static readonly object m_balanceLock = new object();
         static double m_balance = 0;
         static Stream m_stdout;
+        // Текущий купюроприемник; его создает и заменяет ServiceBillValidator
+        public static CBillValidator m_billValidator;
 
         [STAThread]
         static void Main(string[] args)
@@ -40,6 +43,7 @@ namespace MilaLin
         internal static void StartServices()
         {
             new ServiceMain();
+            new ServiceBillValidator();
         }
 
         //*************************************************

@@ -124,7 +124,11 @@ namespace EvleLia.BillValidators
                     StartPolling();
             }
             else
+            {
+                // Устройство без порта (эмулятор) работает всегда, как принтер без порта в CPrinterCOM.OpenPort
                 StartPolling();
+                ret = true;
+            }
 
             return ret;
         }

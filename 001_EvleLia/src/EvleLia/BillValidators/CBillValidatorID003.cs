@@ -1,0 +1,169 @@
+using System;
+using System.IO.Ports;
+
+namespace EvleLia.BillValidators
+{
+    //====================================================================================
+    // Купюроприемник JCM, протокол ID003 (8E1)
+    public class CBillValidatorID003 : CBillValidator
+    //====================================================================================
+    {
+        const byte SYNC = 0xFC;
+        const byte ACK  = 0x50;
+
+        const byte CMD_STATUS_REQUEST = 0x11;
+        const byte CMD_RESET          = 0x40;
+        const byte CMD_STACK_1        = 0x41;
+        const byte CMD_RETURN         = 0x43;
+        const byte CMD_SET_INHIBIT    = 0xC3;
+
+        // Рублевая таблица купюроприемника: коды номиналов 0x61, 0x62, ... по порядку
+        private static readonly UInt32[] m_Denominations = { 10, 50, 100, 200, 500, 1000, 2000, 5000 };
+        const byte FIRST_DENOMINATION = 0x61;
+
+        //----------------------------------------------------------------------------
+        public CBillValidatorID003(string sPort, int nPortSpeed)
+        //----------------------------------------------------------------------------
+        {
+            m_pPort = new CComPort(sPort, nPortSpeed, Parity.Even);
+        }
+
+        //----------------------------------------------------------------------------
+        // Кадр: SYNC, длина всего кадра, команда, данные, CRC (как в CCNET, младший байт первым)
+        private static byte[] MakeFrame(byte nCommand, byte[] data)
+        //----------------------------------------------------------------------------
+        {
+            byte[] frame = new byte[data.Length + 5];
+            frame[0] = SYNC;
+            frame[1] = (byte)frame.Length;
+            frame[2] = nCommand;
+            Array.Copy(data, 0, frame, 3, data.Length);
+            UInt16 crc = CBillValidatorCashCode.Crc16(frame, frame.Length - 2);
+            frame[frame.Length - 2] = (byte)crc;
+            frame[frame.Length - 1] = (byte)(crc >> 8);
+            return frame;
+        }
+
+        //----------------------------------------------------------------------------
+        // Команда и ответ на нее; порт занят на весь обмен. Возвращает ответ без SYNC, длины
+        // и CRC (null - нет ответа или он испорчен)
+        private byte[] Exchange(byte nCommand, params byte[] data)
+        //----------------------------------------------------------------------------
+        {
+            lock (m_pPort)
+            {
+                m_pPort.Purge();
+                if (!m_pPort.Send(MakeFrame(nCommand, data)))
+                    return null;
+
+                byte[] header = new byte[2];
+                if (!m_pPort.Receive(header, 0, 2) || header[0] != SYNC || header[1] < 5)
+                    return null;
+                byte[] reply = new byte[header[1]];
+                Array.Copy(header, reply, 2);
+                if (!m_pPort.Receive(reply, 2, reply.Length - 2) ||
+                    CBillValidatorCashCode.Crc16(reply, reply.Length - 2) != (reply[reply.Length - 2] | reply[reply.Length - 1] << 8))
+                    return null;
+
+                byte[] replyData = new byte[reply.Length - 4];
+                Array.Copy(reply, 2, replyData, 0, replyData.Length);
+                return replyData;
+            }
+        }
+
+        //----------------------------------------------------------------------------
+        // Операция подтверждается ACK, настройка - повтором команды
+        private bool ExchangeAck(byte nCommand, params byte[] data)
+        //----------------------------------------------------------------------------
+        {
+            byte[] reply = Exchange(nCommand, data);
+            return reply != null && (reply[0] == ACK || reply[0] == nCommand);
+        }
+
+        //----------------------------------------------------------------------------
+        public override bool Command_Poll(out EBillValidatorState State)
+        //----------------------------------------------------------------------------
+        {
+            byte[] reply = Exchange(CMD_STATUS_REQUEST);
+            if (reply == null)
+            {
+                State = EBillValidatorState.BILLVALIDATOR_STATE_UNDEFINED;
+                return false;
+            }
+
+            switch (reply[0])
+            {
+                case 0x11: State = EBillValidatorState.BILLVALIDATOR_STATE_IDLING; break;
+                case 0x12: State = EBillValidatorState.BILLVALIDATOR_STATE_ACCEPTING; break;
+                case 0x13:
+                    State = EBillValidatorState.BILLVALIDATOR_STATE_ESCROW_POSITION;
+                    int index = reply.Length > 1 ? reply[1] - FIRST_DENOMINATION : -1;
+                    m_nBillValue = index >= 0 && index < m_Denominations.Length ? m_Denominations[index] : 0;
+                    break;
+                case 0x14: State = EBillValidatorState.BILLVALIDATOR_STATE_STACKING; break;
+                case 0x15:
+                    // Vend valid: купюра засчитана, устройство ждет ACK
+                    State = EBillValidatorState.BILLVALIDATOR_STATE_BILL_STACKED;
+                    lock (m_pPort)
+                        m_pPort.Send(MakeFrame(ACK, new byte[0]));
+                    break;
+                // Купюра уже засчитана на vend valid, она только доезжает до кассеты
+                case 0x16: State = EBillValidatorState.BILLVALIDATOR_STATE_STACKING; break;
+                case 0x17: State = EBillValidatorState.BILLVALIDATOR_STATE_REJECTING; break;
+                case 0x18: State = EBillValidatorState.BILLVALIDATOR_STATE_RETURNING; break;
+                case 0x19: State = EBillValidatorState.BILLVALIDATOR_STATE_HOLDING; break;
+                case 0x1A: State = EBillValidatorState.BILLVALIDATOR_STATE_DISABLED; break;
+                case 0x1B: State = EBillValidatorState.BILLVALIDATOR_STATE_INITIALIZE; break;
+                case 0x40: State = EBillValidatorState.BILLVALIDATOR_STATE_POWER_UP; break;
+                case 0x41: State = EBillValidatorState.BILLVALIDATOR_STATE_POWER_UP_WITH_BILL_IN_VALIDATOR; break;
+                case 0x42: State = EBillValidatorState.BILLVALIDATOR_STATE_POWER_UP_WITH_BILL_IN_STACKER; break;
+                case 0x43: State = EBillValidatorState.BILLVALIDATOR_STATE_DROP_CASSETE_FULL; break;
+                case 0x44: State = EBillValidatorState.BILLVALIDATOR_STATE_DROP_CASSETE_OUT_OF_POSITION; break;
+                case 0x45: State = EBillValidatorState.BILLVALIDATOR_STATE_VALIDATOR_JAMMED; break;
+                case 0x46: State = EBillValidatorState.BILLVALIDATOR_STATE_DROP_CASSETE_JUMMED; break;
+                case 0x47: State = EBillValidatorState.BILLVALIDATOR_STATE_PAUSE; break;
+                case 0x48: State = EBillValidatorState.BILLVALIDATOR_STATE_CHEATED; break;
+                case 0x49: State = EBillValidatorState.BILLVALIDATOR_STATE_FAILURE; break;
+                case 0x4A: State = EBillValidatorState.BILLVALIDATOR_STATE_COMMUNICATION_ERROR; break;
+                case 0x4B: State = EBillValidatorState.BILLVALIDATOR_STATE_INVALID_COMMAND; break;
+                default:   State = EBillValidatorState.BILLVALIDATOR_STATE_UNDEFINED; break;
+            }
+            return true;
+        }
+
+        //----------------------------------------------------------------------------
+        public override bool Command_Reset()
+        //----------------------------------------------------------------------------
+        {
+            return ExchangeAck(CMD_RESET);
+        }
+
+        //----------------------------------------------------------------------------
+        public override bool Command_Enable()
+        //----------------------------------------------------------------------------
+        {
+            return ExchangeAck(CMD_SET_INHIBIT, 0);
+        }
+
+        //----------------------------------------------------------------------------
+        public override bool Command_Disable()
+        //----------------------------------------------------------------------------
+        {
+            return ExchangeAck(CMD_SET_INHIBIT, 1);
+        }
+
+        //----------------------------------------------------------------------------
+        public override bool Command_Stack()
+        //----------------------------------------------------------------------------
+        {
+            return ExchangeAck(CMD_STACK_1);
+        }
+
+        //----------------------------------------------------------------------------
+        public override bool Command_Return()
+        //----------------------------------------------------------------------------
+        {
+            return ExchangeAck(CMD_RETURN);
+        }
+    }
+}
