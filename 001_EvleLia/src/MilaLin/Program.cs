@@ -32,10 +32,17 @@ namespace MilaLin
             StartServices();
             m_stdout = Console.OpenStandardOutput();
 
-            var reader = new Thread(ReadStdin) { IsBackground = true };
-            reader.Start();
+            // Stdin читается, когда цикл сообщений уже идет: выход во время запуска Windows Forms роняет Mono
+            Application.Idle += StartReader;
             // Главный поток держит цикл сообщений Windows Forms для окон программы
             Application.Run();
+        }
+
+        static void StartReader(object sender, EventArgs e)
+        {
+            Application.Idle -= StartReader;
+            var reader = new Thread(ReadStdin) { IsBackground = true };
+            reader.Start();
         }
 
         //*************************************************
