@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using EvleLia.BillValidators;
 using MilaLin.JsonRpc;
 using Newtonsoft.Json;
 using NLog;
@@ -25,6 +26,8 @@ namespace MilaLin
         static Form m_window2;
         static Label m_window2Text;
         static System.Windows.Forms.Timer m_window2Timer;
+        // Текущий купюроприемник; его создает и заменяет ServiceBillValidator
+        public static CBillValidator m_billValidator;
 
         [STAThread]
         static void Main(string[] args)
@@ -33,11 +36,18 @@ namespace MilaLin
             CreateWindow2();
             m_stdout = Console.OpenStandardOutput();
 
-            var reader = new Thread(ReadStdin) { IsBackground = true };
-            reader.Start();
+            // Stdin читается, когда цикл сообщений уже идет: выход во время запуска Windows Forms роняет Mono
+            Application.Idle += StartReader;
             new Thread(CloseOnUpdaterSignal) { IsBackground = true }.Start();
             // Главный поток держит цикл сообщений Windows Forms для окон программы
             Application.Run();
+        }
+
+        static void StartReader(object sender, EventArgs e)
+        {
+            Application.Idle -= StartReader;
+            var reader = new Thread(ReadStdin) { IsBackground = true };
+            reader.Start();
         }
 
         //*************************************************
@@ -48,6 +58,7 @@ namespace MilaLin
             new ServicePrinter();
             new ServicePos();
             new ServicePos1C();
+            new ServiceBillValidator();
         }
 
         //*************************************************
