@@ -12,6 +12,7 @@ namespace EvleLia.BillValidators
         const byte ADDRESS = 0x03;      // адрес купюроприемника
         const byte ACK     = 0x00;
         const byte NAK     = 0xFF;
+        private static readonly byte[] m_Prefix = { SYNC, ADDRESS };
 
         const byte CMD_RESET          = 0x30;
         const byte CMD_POLL           = 0x33;
@@ -46,20 +47,43 @@ namespace EvleLia.BillValidators
         }
 
         //----------------------------------------------------------------------------
-        // Кадр: SYNC, адрес, длина всего кадра, команда, данные, CRC (младший байт первым)
-        private static byte[] MakeFrame(byte nCommand, byte[] data)
+        // Кадр CCNET и ID003: заголовок (SYNC, в CCNET еще адрес), длина всего кадра, команда,
+        // данные, CRC (младший байт первым)
+        internal static byte[] MakeFrame(byte[] prefix, byte nCommand, byte[] data)
         //----------------------------------------------------------------------------
         {
-            byte[] frame = new byte[data.Length + 6];
-            frame[0] = SYNC;
-            frame[1] = ADDRESS;
-            frame[2] = (byte)frame.Length;
-            frame[3] = nCommand;
-            Array.Copy(data, 0, frame, 4, data.Length);
+            byte[] frame = new byte[prefix.Length + data.Length + 4];
+            Array.Copy(prefix, frame, prefix.Length);
+            frame[prefix.Length] = (byte)frame.Length;
+            frame[prefix.Length + 1] = nCommand;
+            Array.Copy(data, 0, frame, prefix.Length + 2, data.Length);
             UInt16 crc = Crc16(frame, frame.Length - 2);
             frame[frame.Length - 2] = (byte)crc;
             frame[frame.Length - 1] = (byte)(crc >> 8);
             return frame;
+        }
+
+        //----------------------------------------------------------------------------
+        // Ответный кадр с тем же заголовком. Возвращает его данные без заголовка, длины и CRC
+        // (null - нет ответа или он испорчен)
+        internal static byte[] ReceiveFrame(CComPort port, byte[] prefix)
+        //----------------------------------------------------------------------------
+        {
+            byte[] header = new byte[prefix.Length + 1];
+            if (!port.Receive(header, 0, header.Length) || header[prefix.Length] < header.Length + 3)
+                return null;
+            for (int i = 0; i < prefix.Length; i++)
+                if (header[i] != prefix[i])
+                    return null;
+            byte[] reply = new byte[header[prefix.Length]];
+            Array.Copy(header, reply, header.Length);
+            if (!port.Receive(reply, header.Length, reply.Length - header.Length) ||
+                Crc16(reply, reply.Length - 2) != (reply[reply.Length - 2] | reply[reply.Length - 1] << 8))
+                return null;
+
+            byte[] replyData = new byte[reply.Length - header.Length - 2];
+            Array.Copy(reply, header.Length, replyData, 0, replyData.Length);
+            return replyData;
         }
 
         //----------------------------------------------------------------------------
@@ -71,22 +95,12 @@ namespace EvleLia.BillValidators
             lock (m_pPort)
             {
                 m_pPort.Purge();
-                if (!m_pPort.Send(MakeFrame(nCommand, data)))
+                if (!m_pPort.Send(MakeFrame(m_Prefix, nCommand, data)))
                     return null;
 
-                byte[] header = new byte[3];
-                if (!m_pPort.Receive(header, 0, 3) || header[0] != SYNC || header[1] != ADDRESS || header[2] < 6)
-                    return null;
-                byte[] reply = new byte[header[2]];
-                Array.Copy(header, reply, 3);
-                if (!m_pPort.Receive(reply, 3, reply.Length - 3) ||
-                    Crc16(reply, reply.Length - 2) != (reply[reply.Length - 2] | reply[reply.Length - 1] << 8))
-                    return null;
-
-                byte[] replyData = new byte[reply.Length - 5];
-                Array.Copy(reply, 3, replyData, 0, replyData.Length);
-                if (!(replyData.Length == 1 && (replyData[0] == ACK || replyData[0] == NAK)))
-                    m_pPort.Send(MakeFrame(ACK, new byte[0]));
+                byte[] replyData = ReceiveFrame(m_pPort, m_Prefix);
+                if (replyData != null && !(replyData.Length == 1 && (replyData[0] == ACK || replyData[0] == NAK)))
+                    m_pPort.Send(MakeFrame(m_Prefix, ACK, new byte[0]));
                 return replyData;
             }
         }

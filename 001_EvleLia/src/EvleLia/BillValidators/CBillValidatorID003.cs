@@ -10,6 +10,7 @@ namespace EvleLia.BillValidators
     {
         const byte SYNC = 0xFC;
         const byte ACK  = 0x50;
+        private static readonly byte[] m_Prefix = { SYNC };
 
         const byte CMD_STATUS_REQUEST = 0x11;
         const byte CMD_RESET          = 0x40;
@@ -29,45 +30,17 @@ namespace EvleLia.BillValidators
         }
 
         //----------------------------------------------------------------------------
-        // Кадр: SYNC, длина всего кадра, команда, данные, CRC (как в CCNET, младший байт первым)
-        private static byte[] MakeFrame(byte nCommand, byte[] data)
-        //----------------------------------------------------------------------------
-        {
-            byte[] frame = new byte[data.Length + 5];
-            frame[0] = SYNC;
-            frame[1] = (byte)frame.Length;
-            frame[2] = nCommand;
-            Array.Copy(data, 0, frame, 3, data.Length);
-            UInt16 crc = CBillValidatorCashCode.Crc16(frame, frame.Length - 2);
-            frame[frame.Length - 2] = (byte)crc;
-            frame[frame.Length - 1] = (byte)(crc >> 8);
-            return frame;
-        }
-
-        //----------------------------------------------------------------------------
-        // Команда и ответ на нее; порт занят на весь обмен. Возвращает ответ без SYNC, длины
-        // и CRC (null - нет ответа или он испорчен)
+        // Команда и ответ на нее; порт занят на весь обмен. Кадр - как в CCNET, без адреса.
+        // Возвращает данные ответа (null - нет ответа или он испорчен)
         private byte[] Exchange(byte nCommand, params byte[] data)
         //----------------------------------------------------------------------------
         {
             lock (m_pPort)
             {
                 m_pPort.Purge();
-                if (!m_pPort.Send(MakeFrame(nCommand, data)))
+                if (!m_pPort.Send(CBillValidatorCashCode.MakeFrame(m_Prefix, nCommand, data)))
                     return null;
-
-                byte[] header = new byte[2];
-                if (!m_pPort.Receive(header, 0, 2) || header[0] != SYNC || header[1] < 5)
-                    return null;
-                byte[] reply = new byte[header[1]];
-                Array.Copy(header, reply, 2);
-                if (!m_pPort.Receive(reply, 2, reply.Length - 2) ||
-                    CBillValidatorCashCode.Crc16(reply, reply.Length - 2) != (reply[reply.Length - 2] | reply[reply.Length - 1] << 8))
-                    return null;
-
-                byte[] replyData = new byte[reply.Length - 4];
-                Array.Copy(reply, 2, replyData, 0, replyData.Length);
-                return replyData;
+                return CBillValidatorCashCode.ReceiveFrame(m_pPort, m_Prefix);
             }
         }
 
@@ -105,7 +78,7 @@ namespace EvleLia.BillValidators
                     // Vend valid: купюра засчитана, устройство ждет ACK
                     State = EBillValidatorState.BILLVALIDATOR_STATE_BILL_STACKED;
                     lock (m_pPort)
-                        m_pPort.Send(MakeFrame(ACK, new byte[0]));
+                        m_pPort.Send(CBillValidatorCashCode.MakeFrame(m_Prefix, ACK, new byte[0]));
                     break;
                 // Купюра уже засчитана на vend valid, она только доезжает до кассеты
                 case 0x16: State = EBillValidatorState.BILLVALIDATOR_STATE_STACKING; break;
