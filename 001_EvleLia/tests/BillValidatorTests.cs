@@ -12,19 +12,13 @@ namespace MilaLin.Tests
 {
     public class BillValidatorTests
     {
-        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         static readonly string BillsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "bills.json");
         const int IDLING = (int)CBillValidator.EBillValidatorState.BILLVALIDATOR_STATE_IDLING;
-
-        static MilaLinProcess StartProgram()
-        {
-            return new MilaLinProcess(new Dictionary<string, string> { ["LD_PRELOAD"] = Path.Combine(Root, "stubs/serial/libmodemlines.so") });
-        }
 
         /// <summary>The stand-in on its pty, with a customer who puts in these bills.</summary>
         static Process StartStandIn(string protocol, string pty, params string[] bills)
         {
-            var info = new ProcessStartInfo("python3", $"{Root}/stubs/billvalidator/billvalidator.py {protocol} {pty} {string.Join(" ", bills)} --delay 0.5")
+            var info = new ProcessStartInfo("python3", $"{MilaLinProcess.Root}/stubs/billvalidator/billvalidator.py {protocol} {pty} {string.Join(" ", bills)} --delay 0.5")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -65,7 +59,7 @@ namespace MilaLin.Tests
             try
             {
                 var settings = new JArray(new JObject { ["name"] = name, ["com_port"] = pty, ["com_speed"] = "9600" });
-                using (var program = StartProgram())
+                using (var program = MilaLinProcess.WithSerialLines())
                 {
                     Assert.True((bool)program.Call("BillValidatorInitialize", settings)["result"]);
                     WaitFor(() => (bool)program.Call("BillValidatorIsReady")["result"]);
@@ -99,7 +93,7 @@ namespace MilaLin.Tests
                     Assert.Equal(0, program.Close());
                 }
 
-                using (var program = StartProgram())
+                using (var program = MilaLinProcess.WithSerialLines())
                 {
                     Assert.NotNull(program.Call("BillValidatorDisable")["error"]);
                     Assert.Equal(new JArray(100), program.Call("BillValidatorGetBills")["result"]["bills"]);

@@ -18,6 +18,9 @@ namespace MilaLin.Tests
         readonly BlockingCollection<JObject> messages = new BlockingCollection<JObject>();
         int nextId = 1;
 
+        /// <summary>The project's root, where stubs/ is.</summary>
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+
         /// <summary>Requests that the program sent to the page, in order.</summary>
         public readonly List<JObject> Requests = new List<JObject>();
 
@@ -35,6 +38,14 @@ namespace MilaLin.Tests
                     info.EnvironmentVariables[pair.Key] = pair.Value;
             process = Process.Start(info);
             new Thread(ReadMessages) { IsBackground = true }.Start();
+        }
+
+        /// <summary>The program with the modem lines that a pty lacks (stubs/serial), for a device stand-in on a pty.</summary>
+        public static MilaLinProcess WithSerialLines(IDictionary<string, string> environment = null)
+        {
+            var all = new Dictionary<string, string>(environment ?? new Dictionary<string, string>());
+            all["LD_PRELOAD"] = Path.Combine(Root, "stubs/serial/libmodemlines.so");
+            return new MilaLinProcess(all);
         }
 
         void ReadMessages()

@@ -36,11 +36,7 @@ namespace MilaLin.Tests
 
         static MilaLinProcess Program()
         {
-            return new MilaLinProcess(new Dictionary<string, string>
-            {
-                ["LD_PRELOAD"] = PosStandIn.Root + "/stubs/serial/libmodemlines.so",
-                ["MILALIN_PAYMENTS_URL"] = "http://127.0.0.1:4201/api/payment/v1/"
-            });
+            return MilaLinProcess.WithSerialLines(new Dictionary<string, string> { ["MILALIN_PAYMENTS_URL"] = "http://127.0.0.1:4201/api/payment/v1/" });
         }
 
         static JObject Settings(string password = "pw")

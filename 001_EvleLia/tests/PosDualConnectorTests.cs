@@ -11,7 +11,7 @@ namespace MilaLin.Tests
         public void MtsVerifoneTerminalServesCardJobsThroughTheBankLink()
         {
             using (new PosStandIn("dualconnector.py", "--pty /tmp/ttyPOS-t2 --host-port 4121 --decline-over 1000"))
-            using (var program = PosStandIn.Program())
+            using (var program = MilaLinProcess.WithSerialLines())
             {
                 var settings = new JObject { ["acquirer"] = "mtsverifone", ["mtsverifone_com_port"] = "/tmp/ttyPOS-t2" };
                 Func<string, double, string, JToken> call = (method, summ, urn) =>

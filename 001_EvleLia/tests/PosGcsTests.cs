@@ -18,7 +18,7 @@ namespace MilaLin.Tests
             File.WriteAllText(dir + "/gcs.cfg", "terminal=55667788\nmerchant=990011223344\njournal=" + dir + "/journal.txt\ndecline_over=1000\n");
 
             using (new PosStandIn("ucs.py", "--port 4112"))
-            using (var program = PosStandIn.Program())
+            using (var program = MilaLinProcess.WithSerialLines())
             {
                 var settings = new JObject { ["acquirer"] = "gcs", ["gcs_config_path"] = dir + "/gcs.cfg" };
                 Func<string, double, string, JToken> call = (method, summ, urn) =>

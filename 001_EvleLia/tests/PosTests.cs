@@ -13,24 +13,17 @@ namespace MilaLin.Tests
     /// <summary>A stand-in from stubs/pos, started until it prints "ready".</summary>
     sealed class PosStandIn : IDisposable
     {
-        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         readonly Process process;
 
         public PosStandIn(string script, string arguments)
         {
-            var info = new ProcessStartInfo("python3", Path.Combine(Root, "stubs/pos", script) + " " + arguments)
+            var info = new ProcessStartInfo("python3", Path.Combine(MilaLinProcess.Root, "stubs/pos", script) + " " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
             process = Process.Start(info);
             Assert.Equal("ready", process.StandardOutput.ReadLine());
-        }
-
-        /// <summary>The program, with the serial lines that a pty lacks.</summary>
-        public static MilaLinProcess Program()
-        {
-            return new MilaLinProcess(new Dictionary<string, string> { ["LD_PRELOAD"] = Path.Combine(Root, "stubs/serial/libmodemlines.so") });
         }
 
         public static JToken Call(MilaLinProcess program, string method, JObject settings, JObject job = null)
@@ -60,7 +53,7 @@ namespace MilaLin.Tests
         public void UcsTerminalServesEveryCardJob(string connectType)
         {
             using (new PosStandIn("ucs.py", "--port 4111 --pty /tmp/ttyPOS-t1 --decline-over 1000"))
-            using (var program = PosStandIn.Program())
+            using (var program = MilaLinProcess.WithSerialLines())
             {
                 var ucs = new JObject
                 {

@@ -13,13 +13,12 @@ namespace MilaLin.Tests
     /// <summary>stubs/printer/printer.py on a pty of its own, stopped with SIGTERM so that it removes its links.</summary>
     sealed class PrinterStandIn : IDisposable
     {
-        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         public readonly string Out = Path.Combine(Path.GetTempPath(), "printers-" + Guid.NewGuid().ToString("N"));
         readonly Process process;
 
         public PrinterStandIn(string path, string state = "ok", string link = null)
         {
-            string args = $"{Root}/stubs/printer/printer.py {path} --out {Out} --state {state}" + (link != null ? " --link " + link : "");
+            string args = $"{MilaLinProcess.Root}/stubs/printer/printer.py {path} --out {Out} --state {state}" + (link != null ? " --link " + link : "");
             process = Process.Start(new ProcessStartInfo("python3", args) { UseShellExecute = false, RedirectStandardOutput = true });
             Assert.Equal("ready", process.StandardOutput.ReadLine());
         }
@@ -34,9 +33,6 @@ namespace MilaLin.Tests
             process.WaitForExit(5000);
             Directory.Delete(Out, true);
         }
-
-        public static MilaLinProcess Program() =>
-            new MilaLinProcess(new Dictionary<string, string> { ["LD_PRELOAD"] = Root + "/stubs/serial/libmodemlines.so" });
 
         public static JObject Settings(string port, string name = "Citizen CBM1000II") =>
             new JObject { ["name"] = name, ["com_port"] = port, ["com_speed"] = "9600" };
@@ -72,7 +68,7 @@ namespace MilaLin.Tests
             string picture = PrinterStandIn.Png(40, 40, g => { g.Clear(Color.FromArgb(128, 128, 128)); g.FillRectangle(Brushes.Black, 0, 0, 20, 40); });
             string icon = PrinterStandIn.Png(16, 16, g => g.Clear(Color.Black));
             using (var printer = new PrinterStandIn("/tmp/ttyPRN1"))
-            using (var program = PrinterStandIn.Program())
+            using (var program = MilaLinProcess.WithSerialLines())
             {
                 JObject settings = PrinterStandIn.Settings("/tmp/ttyPRN1");
                 var jobs = JArray.Parse(@"[
@@ -119,7 +115,7 @@ namespace MilaLin.Tests
             using (var paper = new PrinterStandIn("/tmp/ttyPRN2", "paper"))
             using (var cover = new PrinterStandIn("/tmp/ttyPRN3", "cover"))
             using (var silent = new PrinterStandIn("/tmp/ttyPRN4", "silent"))
-            using (var program = PrinterStandIn.Program())
+            using (var program = MilaLinProcess.WithSerialLines())
             {
                 JToken State(string port, string name = "Citizen CBM1000II") =>
                     program.Call("PrinterGetState", new JArray(PrinterStandIn.Settings(port, name), null))["result"];
@@ -138,7 +134,7 @@ namespace MilaLin.Tests
         [Fact]
         public void SearchPrinterFindsTheStandInOnAUsbPortAndNullWithoutOne()
         {
-            using (var program = PrinterStandIn.Program())
+            using (var program = MilaLinProcess.WithSerialLines())
             {
                 using (new PrinterStandIn("/tmp/ttyPRN5", "ok", "/dev/ttyUSB7"))
                 {

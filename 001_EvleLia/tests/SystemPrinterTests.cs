@@ -41,7 +41,7 @@ namespace MilaLin.Tests
         [Fact]
         public void PrintsEachJobAsAPdfOnTheInstalledPrinter()
         {
-            Assert.NotNull(Run("bash", PrinterStandIn.Root + "/stubs/cups/start.sh"));
+            Assert.NotNull(Run("bash", MilaLinProcess.Root + "/stubs/cups/start.sh"));
             string[] before = Directory.GetFiles(Pdfs, "*.pdf");
             string picture = PrinterStandIn.Png(60, 40, g => g.Clear(Color.Black));
             using (var program = new MilaLinProcess())

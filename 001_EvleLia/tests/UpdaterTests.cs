@@ -14,8 +14,7 @@ namespace MilaLin.Tests
     /// </summary>
     public class UpdaterTests
     {
-        static readonly string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-        static readonly string updater = Path.Combine(root, "002_Updater/bin/Debug/net10.0/Updater.dll");
+        static readonly string updater = Path.Combine(MilaLinProcess.Root, "002_Updater/bin/Debug/net10.0/Updater.dll");
 
         sealed class Folder : IDisposable
         {
@@ -35,7 +34,7 @@ namespace MilaLin.Tests
             {
                 var info = new ProcessStartInfo("python3", $"stubs/updates/server.py {this["srv"]} {port} --extra {extra}")
                 {
-                    WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+                    WorkingDirectory = MilaLinProcess.Root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
                 };
                 server = Process.Start(info);
                 server.BeginErrorReadLine();
