@@ -98,12 +98,10 @@ namespace EvleLia.Printers
         /// Prints text (and the QR code under it, if any) in the printer's font number font.
         /// </summary>
         public void PrintCheck(string text, string qrcode, int font) {
-            Command_ClearDispenser();
-            Command_Retracting();
-            Command_SetFont(font);
-            Command_PrintString(text ?? string.Empty, qrcode);
-            Command_Cut();
-            Command_Dispense();
+            PrintWhole(() => {
+                Command_SetFont(font);
+                Command_PrintString(text ?? string.Empty, qrcode);
+            });
         }
 
         public void PrintImage(Bitmap image) {
@@ -121,12 +119,11 @@ namespace EvleLia.Printers
             Bitmap iconImage = String.IsNullOrEmpty(icon) ? null : new Bitmap(new MemoryStream(Convert.FromBase64String(icon)));
             // A code with an icon loses the modules under it, so it takes the highest correction
             QRCodeGenerator.ECCLevel level = iconImage == null ? QRCodeGenerator.ECCLevel.M : QRCodeGenerator.ECCLevel.H;
-            int modules;
+            Bitmap image;
             using (QRCodeGenerator generator = new QRCodeGenerator())
             using (QRCodeData qrData = generator.CreateQrCode(data, level)) {
-                modules = qrData.ModuleMatrix.Count;
+                image = QRCodeImage(qrData, Math.Max(1, size / qrData.ModuleMatrix.Count));
             }
-            Bitmap image = QRCodeImage(data, Math.Max(1, size / modules), level);
             if (iconImage != null) {
                 using (Graphics g = Graphics.FromImage(image)) {
                     float width = image.Width * iconSizePercent / 100f;
@@ -141,27 +138,26 @@ namespace EvleLia.Printers
         }
 
         public void PrintPaymentOrder(NameValueCollection nvc) {
-            Command_ClearDispenser();
-            Command_Retracting();
-            Command_PrintPaymentOrder(nvc);
-            Command_Cut();
-            Command_Dispense();
+            PrintWhole(() => Command_PrintPaymentOrder(nvc));
         }
 
         public void PrintPD4(NameValueCollection nvc) {
-            Command_ClearDispenser();
-            Command_Retracting();
-            Command_PrintPD4(nvc);
-            Command_Cut();
-            Command_Dispense();
+            PrintWhole(() => Command_PrintPD4(nvc));
         }
 
         private void PrintCentered(Bitmap image, bool threshold) {
+            PrintWhole(() => {
+                Command_SetJustification(StringAlignment.Center);
+                Command_PrintImage(image, threshold, false, false);
+                Command_SetJustification(StringAlignment.Near);
+            });
+        }
+
+        // Чек целиком: очистка диспенсера, втягивание, содержимое, отрезка, выдача
+        private void PrintWhole(Action content) {
             Command_ClearDispenser();
             Command_Retracting();
-            Command_SetJustification(StringAlignment.Center);
-            Command_PrintImage(image, threshold, false, false);
-            Command_SetJustification(StringAlignment.Near);
+            content();
             Command_Cut();
             Command_Dispense();
         }
@@ -191,14 +187,18 @@ namespace EvleLia.Printers
         protected static Bitmap QRCodeImage(string data, int moduleSize, QRCodeGenerator.ECCLevel ECCLevel) {
             using (QRCodeGenerator generator = new QRCodeGenerator())
             using (QRCodeData qrData = generator.CreateQrCode(data, ECCLevel)) {
-                int side = qrData.ModuleMatrix.Count * moduleSize;
-                Bitmap image = new Bitmap(side, side);
-                using (Graphics g = Graphics.FromImage(image)) {
-                    g.Clear(Color.White);
-                    new QRCoder.Module.SquareModule().Draw(g, 0, 0, moduleSize, Color.Black, Color.White, qrData.ModuleMatrix);
-                }
-                return image;
+                return QRCodeImage(qrData, moduleSize);
             }
+        }
+
+        private static Bitmap QRCodeImage(QRCodeData qrData, int moduleSize) {
+            int side = qrData.ModuleMatrix.Count * moduleSize;
+            Bitmap image = new Bitmap(side, side);
+            using (Graphics g = Graphics.FromImage(image)) {
+                g.Clear(Color.White);
+                new QRCoder.Module.SquareModule().Draw(g, 0, 0, moduleSize, Color.Black, Color.White, qrData.ModuleMatrix);
+            }
+            return image;
         }
 
         //*************************************************

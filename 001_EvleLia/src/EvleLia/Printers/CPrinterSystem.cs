@@ -123,21 +123,18 @@ namespace EvleLia.Printers
         //*************************************************
         // Бланки - каждый на своей странице целиком
         protected override void Command_PrintPaymentOrder(NameValueCollection nvc) {
-            m_parts.Add((g, page, y, draw) => {
-                if (draw) {
-                    using (Font font = new Font(FontFamily.GenericSansSerif, 11f)) {
-                        DrawPaymentOrder(g, nvc, font, page);
-                    }
-                }
-                return page.Height;
-            });
+            AddForm(11f, (g, font, page) => DrawPaymentOrder(g, nvc, font, page));
         }
 
         protected override void Command_PrintPD4(NameValueCollection nvc) {
+            AddForm(12f, (g, font, page) => DrawPD4(g, nvc, font, "stamp_pnko_bw.png", 170f, 80f, page));
+        }
+
+        private void AddForm(float fontSize, Action<Graphics, Font, RectangleF> drawForm) {
             m_parts.Add((g, page, y, draw) => {
                 if (draw) {
-                    using (Font font = new Font(FontFamily.GenericSansSerif, 12f)) {
-                        DrawPD4(g, nvc, font, "stamp_pnko_bw.png", 170f, 80f, page);
+                    using (Font font = new Font(FontFamily.GenericSansSerif, fontSize)) {
+                        drawForm(g, font, page);
                     }
                 }
                 return page.Height;
