@@ -112,7 +112,13 @@ namespace MilaLin.JsonRpc
 
         public JsonRpcException ProcessParseException(string json, JsonRpcException ex)
         {
-            return Config.errorHandler == null ? ex : Config.errorHandler(null, ex);
+            return PassErrorHandler(null, ex);
+        }
+
+        // Каждая ошибка проходит через обработчик Config.SetErrorHandler, если он задан
+        static JsonRpcException PassErrorHandler(JsonRequest request, JsonRpcException error)
+        {
+            return Config.errorHandler == null ? error : Config.errorHandler(request, error);
         }
 
         //*************************************************
@@ -160,8 +166,7 @@ namespace MilaLin.JsonRpc
             {
                 ex = ex.InnerException;
             }
-            var error = ex as JsonRpcException ?? new JsonRpcException(-32603, ex.Message, ex);
-            return Config.errorHandler == null ? error : Config.errorHandler(request, error);
+            return PassErrorHandler(request, ex as JsonRpcException ?? new JsonRpcException(-32603, ex.Message, ex));
         }
     }
 }
