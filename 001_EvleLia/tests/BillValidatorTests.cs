@@ -54,13 +54,20 @@ namespace MilaLin.Tests
         {
             File.Delete(BillsFile);
             string pty = "/tmp/ttyBV-" + protocol;
-            // The emulator's customer puts in 100 roubles each time
-            Process standIn = protocol == null ? null : StartStandIn(protocol, pty, "100", "500");
+            Process standIn = null;
             try
             {
                 var settings = new JArray(new JObject { ["name"] = name, ["com_port"] = pty, ["com_speed"] = "9600" });
                 using (var program = MilaLinProcess.WithSerialLines())
                 {
+                    if (protocol != null)
+                    {
+                        // Nothing is on the port yet: the start fails, and the same settings try again
+                        File.Delete(pty);
+                        Assert.False((bool)program.Call("BillValidatorInitialize", settings)["result"]);
+                        standIn = StartStandIn(protocol, pty, "100", "500");
+                    }
+                    // The emulator's customer puts in 100 roubles each time
                     Assert.True((bool)program.Call("BillValidatorInitialize", settings)["result"]);
                     WaitFor(() => (bool)program.Call("BillValidatorIsReady")["result"]);
                     // Equal settings keep the running device, which is ready at once

@@ -31,12 +31,10 @@ namespace MilaLin.JsonRpc
         {
             to = requestFrom;
             
-            // A repeat call with equal settings keeps the open port and polling as they are and
-            // only updates the reply target.
+            // A repeat call with the settings the device started with keeps the open port and
+            // polling as they are and only updates the reply target.
             if (currentSettings == null || !currentSettings.Equals(billValidatorSettings))
             {
-                currentSettings = billValidatorSettings;
-
                 if (Program.m_billValidator != null)
                 {
                     // The previous device is stopped before a new one is created on the same port.
@@ -48,7 +46,8 @@ namespace MilaLin.JsonRpc
                 // this service once.
                 Program.m_billValidator.OnStateChanged += BillValidatorStateChanged;
                 
-                return Program.m_billValidator.OpenPortAndStartPolling();
+                currentSettings = Program.m_billValidator.OpenPortAndStartPolling() ? billValidatorSettings : null;
+                return currentSettings != null;
             }
 
             return true;
