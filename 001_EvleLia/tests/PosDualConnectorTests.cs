@@ -44,6 +44,8 @@ namespace MilaLin.Tests
                 Assert.True((bool)reversal["result"]);
                 Assert.Contains("Сумма: 50.50", (string)reversal["receipt"][0]);
                 Assert.Contains("Сумма: 7.00", (string)call("PosReversalLast", 0, null)["receipt"][0]);
+                JToken unknown = call("PosReversal", 1, "000000999999");
+                Assert.Equal(new object[] { false, "Операция не найдена" }, new object[] { (bool)unknown["result"], (string)unknown["message"] });
 
                 JToken canReverse = call("PosCanReverse", 50, (string)sale["urn"]);
                 Assert.Equal(new[] { true, false, true }, new[] { (bool)canReverse["result"], (bool)canReverse["canreverse"], (bool)canReverse["needcard"] });

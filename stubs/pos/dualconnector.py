@@ -153,7 +153,9 @@ class Terminal:
 
     # --- operations ---------------------------------------------------------------------------
     def base(self, oper, status, fields):
-        return {OPERATION: oper, STATUS: status, TID: self.args.tid, MERCHANT: self.args.merchant, **fields}
+        # Every answer carries the terminal's date and time
+        return {OPERATION: oper, STATUS: status, TID: self.args.tid, MERCHANT: self.args.merchant,
+                TERM_TIME: datetime.datetime.now().strftime("%Y%m%d%H%M%S"), **fields}
 
     def receipts(self, *texts):
         self.last_receipt = "".join("0xDF^%d^%s~" % (i + 1, t.replace("\n", "\r\n")) for i, t in enumerate(texts))
@@ -171,8 +173,7 @@ class Terminal:
         self.log(op=NAMES[oper], amount=amount, code=code, rrn=rrn)
         packet = self.base(oper, 1 if code == "00" else 0, {
             AMOUNT: amount, CURRENCY: "643", PAN: op["pan"], AUTH_CODE: authcode, RRN: rrn, RESPONSE: code,
-            TEXT: "ОДОБРЕНО" if code == "00" else "ОТКАЗАНО", HOST_TIME: now.strftime("%Y%m%d%H%M%S"),
-            TERM_TIME: now.strftime("%Y%m%d%H%M%S")})
+            TEXT: "ОДОБРЕНО" if code == "00" else "ОТКАЗАНО", HOST_TIME: now.strftime("%Y%m%d%H%M%S")})
         if code != "00":
             return packet
         if oper in (1, 29):
