@@ -3,25 +3,12 @@ using Newtonsoft.Json;
 namespace MilaLin.JsonRpc {
     [JsonObject(MemberSerialization.OptIn)]
     public class BillValidatorSettings {
-        public BillValidatorSettings() {
-        }
-
-        public BillValidatorSettings(
-                        string name,
-                        string comPort,
-                        string comSpeed)
-        {
-            this.Name = name;
-            this.ComPort = comPort;
-            // Speed is a string, as CBillValidator.CreateBillValidator takes it: a speed that is
-            // not a number selects the emulator.
-            this.ComSpeed = comSpeed;
-        }
-
         [JsonProperty("name")]
         public string Name { get; set; }
         [JsonProperty("com_port")]
         public string ComPort { get; set; }
+        // Speed is a string, as CBillValidator.CreateBillValidator takes it: a speed that is not a
+        // number selects the emulator.
         [JsonProperty("com_speed")]
         public string ComSpeed { get; set; }
 
