@@ -121,6 +121,14 @@ namespace MilaLin.Tests
         }
 
         [Fact]
+        public void ClosedPortReceivesNothingWithoutThrowing()
+        {
+            // A device whose port could not be opened is still polled
+            using (var port = new EvleLia.CComPort("/tmp/ttyBV-none", 9600, System.IO.Ports.Parity.None))
+                Assert.False(port.Receive(new byte[1], 0, 1));
+        }
+
+        [Fact]
         public void FramesCarryTheCrcThatDevicesCheck()
         {
             // CCNET's reset and ID003's status request as the devices' manuals give them

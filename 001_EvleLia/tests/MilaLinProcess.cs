@@ -21,6 +21,9 @@ namespace MilaLin.Tests
         /// <summary>The project's root, where stubs/ is.</summary>
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
 
+        /// <summary>The program's process id, for a look at what it holds open.</summary>
+        public int Id => process.Id;
+
         /// <summary>Requests that the program sent to the page, in order.</summary>
         public readonly List<JObject> Requests = new List<JObject>();
 

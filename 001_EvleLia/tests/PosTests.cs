@@ -131,6 +131,21 @@ namespace MilaLin.Tests
         }
 
         [Fact]
+        public void UcsCommandThatTheTerminalLeavesUnansweredFails()
+        {
+            using (new PosStandIn("ucs.py", "--port 4112 --hang-up 21"))
+            using (var program = new MilaLinProcess())
+            {
+                var ucs = new JObject { ["acquirer"] = "ucs", ["ucs_connect_type"] = "TCP/IP", ["ucs_ip_address"] = "127.0.0.1", ["ucs_ip_port"] = "4112" };
+                // The login before the incass is answered, the incass itself is not
+                JToken incass = PosStandIn.Call(program, "PosIncass", ucs, Job(0));
+                Assert.False((bool)incass["result"]);
+                Assert.Empty(incass["receipt"]);
+                Assert.Equal(0, program.Close());
+            }
+        }
+
+        [Fact]
         public void KopecksAreRoundedNotCut()
         {
             Assert.Equal(29, CPOS.RubToKop(0.29));

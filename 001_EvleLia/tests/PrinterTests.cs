@@ -85,6 +85,10 @@ namespace MilaLin.Tests
                 Assert.Equal(0, (int)reply["state"]);
                 Assert.True((bool)program.Call("PrinterPrintCheck", new JArray(settings, new JObject { ["text"] = "один\n" }))["result"]["result"]);
                 Assert.Equal("Update not implemented", (string)program.Call("PrinterUpdate", new JArray(settings, null))["error"]["message"]);
+                // A form with a nested object ends the batch with an error, and the port is closed all the same
+                Assert.NotNull(program.Call("PrinterPrintChecks", new JArray(settings, JArray.Parse(@"[{""type"": ""paymentorder"", ""paymentorder"": {""Сумма"": {""руб"": 1}}}]")))["error"]);
+                var fds = Process.Start(new ProcessStartInfo("sh", $"-c \"ls -l /proc/{program.Id}/fd | grep -c $(readlink -f /tmp/ttyPRN1)\"") { UseShellExecute = false, RedirectStandardOutput = true });
+                Assert.Equal("0", fds.StandardOutput.ReadToEnd().Trim());
 
                 string[] receipts = printer.Receipts();
                 Assert.Equal(8, receipts.Length);

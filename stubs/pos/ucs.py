@@ -12,7 +12,8 @@ original amount and the amount that stays), transaction details 20 (60 and a sli
 incass 21 (22 and the slip; a new batch starts), report 25 (2 short, 3 full). The terminal keeps
 its batch and a journal of operations (--journal, one JSON line each; stdout without it). A card
 is declined, with error 5X 51, when the amount is over --decline-over roubles; --status 1 asks
-for an incass at login, --status 2 reports no paper.
+for an incass at login, --status 2 reports no paper; --hang-up CMD gives no answer to that command
+(over TCP/IP the connection is closed).
 """
 import argparse
 import datetime
@@ -38,6 +39,7 @@ class Terminal:
         self.merchant = args.merchant
         self.limit = None if args.decline_over is None else round(args.decline_over * 100)
         self.status = args.status
+        self.hang_up = args.hang_up or []
         self.journal = open(args.journal, "a", encoding="utf-8") if args.journal else sys.stdout
         self.lock = threading.Lock()
         self.batch = []
@@ -54,6 +56,9 @@ class Terminal:
     def handle(self, message):
         command, data = message[:2], message[14:14 + int(message[12:14], 16)]
         with self.lock:
+            if command in self.hang_up:
+                self.log(op="НЕТ ОТВЕТА", command=command)
+                return None
             if command == "30":
                 return [self.msg("31", "0%d" % self.status)]
             if command in ("10", "14"):
@@ -180,7 +185,10 @@ def tcp_session(terminal, conn):
                 while len(buf) >= 14 and len(buf) >= 14 + int(buf[12:14], 16):
                     size = 14 + int(buf[12:14], 16)
                     message, buf = buf[:size], buf[size:]
-                    for reply in terminal.handle(message):
+                    replies = terminal.handle(message)
+                    if replies is None:
+                        return
+                    for reply in replies:
                         conn.sendall(reply.encode(ENC))
         except OSError:
             return
@@ -253,7 +261,7 @@ def pty_loop(terminal, fd):
         message = read_frame(fd)
         if message is None:
             continue
-        for reply in terminal.handle(message):
+        for reply in terminal.handle(message) or []:
             if not send_frame(fd, reply):
                 break
 
@@ -266,6 +274,7 @@ def main():
     parser.add_argument("--merchant", default="1234567890", help="merchant id")
     parser.add_argument("--decline-over", type=float, help="decline amounts over this many roubles")
     parser.add_argument("--status", type=int, default=0, choices=(0, 1, 2), help="login status")
+    parser.add_argument("--hang-up", action="append", help="command given no answer, e.g. 10 (sale)")
     parser.add_argument("--journal", help="file the journal is appended to")
     args = parser.parse_args()
     terminal = Terminal(args)

@@ -143,10 +143,11 @@ namespace EvleLia
             }
             catch
             {
-                // On timeout or error, the partial data and the rest of the input buffer are
-                // dropped, so the next exchange starts from an empty buffer.
+                // On timeout or error, the partial data and the rest of the input buffer of an
+                // open port are dropped, so the next exchange starts from an empty buffer.
                 bRes = false;
-                comPort.DiscardInBuffer();
+                if (comPort.IsOpen)
+                    comPort.DiscardInBuffer();
             }
 
             return bRes;

@@ -77,7 +77,7 @@ namespace EvleLia.ClientScreens
         {
             foreach (DriveInfo d in DriveInfo.GetDrives())
             {
-                if (d.DriveType == DriveType.Removable && d.VolumeLabel == "WT_LABEL")
+                if (d.DriveType == DriveType.Removable && d.IsReady && d.VolumeLabel == "WT_LABEL")
                     return d;
             }
             return null;
@@ -110,7 +110,7 @@ namespace EvleLia.ClientScreens
             ClientScreenCapabilities cap = GetCapabilities();
             // The image is reduced to the panel size and to two levels before packing, so the
             // brightness test below only sees near-black or near-white pixels.
-            Bitmap bmp = ConvertToGrayscaleAndResizeAndCenterImage(bmpIn, cap.Width, cap.Height);
+            using Bitmap bmp = ConvertToGrayscaleAndResizeAndCenterImage(bmpIn, cap.Width, cap.Height);
             DitherImage(bmp, 2);
             // Bytes per row, rounded up to whole bytes. Example: width 400 gives 50 bytes, and 300
             // rows give 15000 image bytes, so 15016 bytes in total with the header.
@@ -241,9 +241,10 @@ namespace EvleLia.ClientScreens
 
                     NativeMethods.PREVENT_MEDIA_REMOVAL pmr = new NativeMethods.PREVENT_MEDIA_REMOVAL();
                     pmr.PreventMediaRemoval = false;
-                    GCHandle handle = GCHandle.Alloc(pmr);
-                    bool result3 = NativeMethods.DeviceIoControl(volumeHandle, NativeMethods.IOCTL_STORAGE_MEDIA_REMOVAL, GCHandle.ToIntPtr(handle), Marshal.SizeOf(typeof(NativeMethods.PREVENT_MEDIA_REMOVAL)), IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero);
-                    handle.Free();
+                    IntPtr pmrBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.PREVENT_MEDIA_REMOVAL)));
+                    Marshal.StructureToPtr(pmr, pmrBuffer, false);
+                    bool result3 = NativeMethods.DeviceIoControl(volumeHandle, NativeMethods.IOCTL_STORAGE_MEDIA_REMOVAL, pmrBuffer, Marshal.SizeOf(typeof(NativeMethods.PREVENT_MEDIA_REMOVAL)), IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero);
+                    Marshal.FreeHGlobal(pmrBuffer);
                     return result1 && result2 && result3;
                 }
             }

@@ -26,7 +26,7 @@ namespace EvleLia.ClientScreens
         //----------------------------------------------------------------------------
         public CClientScreenTelemetronCom(string portName, int portSpeed)
         {
-            m_port = new SerialPort(portName, 2400);
+            m_port = new SerialPort(portName, portSpeed);
             m_port.Encoding = System.Text.Encoding.UTF8;
             m_port.NewLine = "\n";
         }

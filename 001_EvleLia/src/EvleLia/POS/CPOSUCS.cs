@@ -750,8 +750,8 @@ namespace EvleLia.POS
                         {
                             logger.Info("Sended: {0}", loginCommand);
                             // Messages are read until the handler says the exchange is finished or
-                            // a read fails.
-                            while (HandleMessage(pj, result))
+                            // a read fails. The login's own result is not the command's.
+                            while (HandleMessage(pj, new BaseResult(GetAcquirer())))
                             { }
                         }
                         else
@@ -1080,12 +1080,12 @@ namespace EvleLia.POS
                 if (trans.summ == summ)
                 {
                     logger.Info("Reversal({0}, {1})", urn, summ);
-                    SendCommand("1A", string.Format("{0:D012}{1:D012}", urn, RubToKop(summ)), 30000, authResult);
+                    SendCommand("1A", string.Format("{0}{1:D012}", urn.PadLeft(12, '0'), RubToKop(summ)), 30000, authResult);
                 }
                 else
                 {
                     logger.Info("PartialReversal({0}, {1}, {2})", urn, trans.summ, trans.summ - summ);
-                    SendCommand("1A", string.Format("{0:D012}{1:D012}{2:D012}", urn, RubToKop(trans.summ), RubToKop(trans.summ - summ)), 30000, authResult);
+                    SendCommand("1A", string.Format("{0}{1:D012}{2:D012}", urn.PadLeft(12, '0'), RubToKop(trans.summ), RubToKop(trans.summ - summ)), 30000, authResult);
                 }
             }
             else
@@ -1250,7 +1250,7 @@ namespace EvleLia.POS
             }
 
             int linecount = 0;
-            Ping ping = new Ping();
+            using Ping ping = new Ping();
             foreach (IPAddress addr in addrList)
             {
                 if (worker.CancellationPending)

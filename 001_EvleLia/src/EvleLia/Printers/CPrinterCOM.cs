@@ -56,7 +56,7 @@ namespace EvleLia.Printers
                 // Centres the image for printing, then restores left alignment so that text
                 // printed afterwards is not centred.
                 Command_SetJustification(StringAlignment.Center);
-                Bitmap image = QRCodeImage(data, moduleSize, ECCLevel);
+                using Bitmap image = QRCodeImage(data, moduleSize, ECCLevel);
                 Command_PrintImage(image, true, false, false);
                 Command_SetJustification(StringAlignment.Near);
             }
@@ -65,8 +65,8 @@ namespace EvleLia.Printers
         protected override void Command_PrintPaymentOrder(NameValueCollection nvc) {
             // Renders the whole form into one 556-pixel-wide 24-bit bitmap, so that printing is a
             // single image command; 912 pixels tall at an 18-pixel font.
-            Bitmap m_document = new Bitmap(556, 912, PixelFormat.Format24bppRgb);
-            Font m_docFont = new Font(FontFamily.GenericSansSerif, 18, GraphicsUnit.Pixel);
+            using Bitmap m_document = new Bitmap(556, 912, PixelFormat.Format24bppRgb);
+            using Font m_docFont = new Font(FontFamily.GenericSansSerif, 18, GraphicsUnit.Pixel);
             using (Graphics renderer = Graphics.FromImage(m_document)) {
                 renderer.Clear(Color.White);
                 DrawPaymentOrder(renderer, nvc, m_docFont,
@@ -78,8 +78,8 @@ namespace EvleLia.Printers
         protected override void Command_PrintPD4(NameValueCollection nvc) {
             // The PD4 form is 556x1312 pixels at a 24-pixel font, with the stamp image drawn at
             // 240,115.
-            Bitmap m_document = new Bitmap(556, 1312, PixelFormat.Format24bppRgb);
-            Font m_docFont = new Font(FontFamily.GenericSansSerif, 24, GraphicsUnit.Pixel);
+            using Bitmap m_document = new Bitmap(556, 1312, PixelFormat.Format24bppRgb);
+            using Font m_docFont = new Font(FontFamily.GenericSansSerif, 24, GraphicsUnit.Pixel);
             using (Graphics renderer = Graphics.FromImage(m_document)) {
                 renderer.Clear(Color.White);
                 DrawPD4(renderer, nvc, m_docFont, "stamp_pnko_bw.png", 240f, 115f,

@@ -66,7 +66,7 @@ namespace EvleLia.WatchDogs
             {
                 m_bTerminated = false;
                 // The polling thread starts only when the board acknowledges the timer start.
-                m_pThread = new Thread(ThreadProc);
+                m_pThread = new Thread(ThreadProc) { IsBackground = true };
                 m_pThread.Start();
             }
         }

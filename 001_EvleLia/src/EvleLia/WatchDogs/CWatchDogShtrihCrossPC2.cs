@@ -84,7 +84,7 @@ namespace EvleLia.WatchDogs
         //*************************************************
         public override void Command_Poll()
         {
-            byte[] cmd = { STX, m_nMessageNumber, 0x00, 0x02, 0x7B, 0x00 };
+            byte[] cmd = { STX, m_nMessageNumber, 0x00, 0x01, 0x7B, 0x00 };
 
             Send(cmd);
 

@@ -54,9 +54,10 @@ namespace MilaLin.JsonRpc {
 
         private static readonly NLog.Logger logger = LogManager.GetCurrentClassLogger();
         /// <summary>
-        /// Static, so it holds the from value of the last parsed request across all callers and
-        /// threads.
+        /// One per thread: the from value of the request that this thread is handling, read by the
+        /// handler that runs on the same thread.
         /// </summary>
+        [ThreadStatic]
         protected static string requestFrom;
 
         public static System.Threading.Tasks.Task<string> ProcessAsync(string jsonRpc, Object jsonRpcContext = null) {

@@ -272,15 +272,14 @@ namespace MilaLin.JsonRpc
                 }
 
                 // Results keep the fixed order ucs, mts, psb, gcs, sber among those present. After
-                // 5 minutes the method returns, and entries still unfinished are left empty.
-                Task.Factory.ContinueWhenAll(tasks, antecedents => 
+                // 5 minutes the method returns with the finished ones, and entries still
+                // unfinished are left empty.
+                Task.WaitAll(tasks, 5 * 60 * 1000);
+                for (int i = 0; i < tasks.Length; i++)
                 {
-                    int i = 0;
-                    foreach (var antecedent in antecedents)
-                    {
-                        printResultArray.results[i++] = antecedent.Result;
-                    }
-                }).Wait(5 * 60 * 1000);
+                    if (tasks[i].IsCompleted)
+                        printResultArray.results[i] = tasks[i].Result;
+                }
             }
 
             return printResultArray;

@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace MilaLin.JsonRpc
@@ -44,11 +45,12 @@ namespace MilaLin.JsonRpc
         }
 
         /// <summary>
-        /// Starts Updater.exe at most once at a time and waits up to 2 seconds. It reports success
-        /// while the process is still running or once it exits with code 0. Both arguments are
-        /// unused.
+        /// Starts Updater.exe at most once at a time, one call after another, and waits up to 2
+        /// seconds. It reports success while the process is still running or once it exits with
+        /// code 0. Both arguments are unused.
         /// </summary>
         [JsonRpcMethod("")]
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public JObject PrinterUpdate(PrinterSettings printerSettings, JToken printJob)
         {
             JObject jobject = new JObject();
@@ -99,7 +101,9 @@ namespace MilaLin.JsonRpc
         }
 
         /// <summary>
-        /// Runs every job in order on one open port. Tokens that are not objects are skipped.
+        /// Runs every job in order on one open port; a job that throws ends the batch, and the
+        /// printer is disposed, its port closed, all the same. Tokens that are not objects are
+        /// skipped.
         /// "result" turns true once any job is sent to the printer, even if later jobs do nothing.
         /// </summary>
         [JsonRpcMethod("")]
@@ -109,7 +113,7 @@ namespace MilaLin.JsonRpc
             jobject["result"] = false;
             lock (this)
             {
-                CPrinter printer = CreatePrinter(printerSettings);
+                using CPrinter printer = CreatePrinter(printerSettings);
                 if (printer.OpenPort())
                 {
                     foreach (var printJobJToken in printJobs)
@@ -158,15 +162,15 @@ namespace MilaLin.JsonRpc
                                     if (printJobJToken["image"] != null)
                                     {
                                         string base64picture = (string)printJobJToken["image"];
-                                        // A bad base64 string or unreadable image only skips this
-                                        // job; "result" stays as it was.
+                                        // A bad base64 string, an unreadable image or a failed
+                                        // print only skips this job; "result" stays as it was.
                                         try
                                         {
                                             byte[] content = Convert.FromBase64String(base64picture);
-                                            MemoryStream memoryStream = new MemoryStream(content);
-                                            Bitmap bitmap = new Bitmap(memoryStream);
-                                            jobject["result"] = true;
+                                            using MemoryStream memoryStream = new MemoryStream(content);
+                                            using Bitmap bitmap = new Bitmap(memoryStream);
                                             printer.PrintImage(bitmap);
+                                            jobject["result"] = true;
                                         }
                                         catch
                                         {
