@@ -120,6 +120,14 @@ namespace MilaLin.Tests
 
                 Assert.Equal(-2 & 0xFF, Run(folder, "http://127.0.0.1:4399/", false, out output));
             }
+            using (var folder = new Folder())
+            {
+                // A folder stands where a file goes: the file is not moved, and the update is not done
+                folder.Write("srv/win-x64/Plugins.dll", "плагин");
+                folder.Write("app/Plugins.dll/readme.txt", "лежит");
+                Assert.Equal(1, Run(folder, folder.Serve(4303, "../x"), true, out string output));
+                Assert.Contains("Не все файлы перенесены. Обновление не завершено.", output);
+            }
         }
 
         /// <summary>The Updater's signal is its named mutex; under Mono it does not reach across processes.</summary>

@@ -73,7 +73,10 @@ namespace Updater {
                     if (await DownloadFiles(filesToUpdate)) {
                         Console.WriteLine("Файлы скачаны. Начинаю обновление.");
                         SendEventToCloseProgram();
-                        MoveFiles(filesToUpdate);
+                        if (!MoveFiles(filesToUpdate)) {
+                            Console.WriteLine("Не все файлы перенесены. Обновление не завершено.");
+                            return 1;
+                        }
                         Console.WriteLine("Обновление завершено.");
                     } else {
                         Console.WriteLine("Не все файлы скачаны. Обновление прервано.");
@@ -183,7 +186,8 @@ namespace Updater {
             mutex.Close();
         }
 
-        private static void MoveFiles(List<String> filesToUpdate) {
+        private static bool MoveFiles(List<String> filesToUpdate) {
+            bool result = true;
             foreach (String file in filesToUpdate) {
                  String filePath = file.Replace('/', Path.DirectorySeparatorChar);
                 try {
@@ -202,8 +206,10 @@ namespace Updater {
                     }
                 }catch (Exception e) {
                     Console.Error.WriteLine(e.Message);
+                    result = false;
                 }
             }
+            return result;
         }
     }
 }
